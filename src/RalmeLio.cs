@@ -160,8 +160,8 @@ namespace RalmeLio
         {
             try
             {
-                string root = Path.GetFullPath(basePath + @"\").TrimEnd('\\', '/') + @"\";
-                string full = Path.GetFullPath(target).TrimEnd('\\', '/') + @"\";
+                string root = Path.GetFullPath(basePath + @"\").TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+                string full = Path.GetFullPath(target).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
             }
             catch
