@@ -134,8 +134,8 @@ namespace RalmeLio
                         {
                             ErorrHandler.handle(url + "\r\n" + ex.Message, ex.StackTrace);
                         }
-                        NowValue = i;
-                        NowFnm = string.Format("진행율: {0}/{1}\n\n", NowValue, Maximum) + "원본:\n" + url + "\n복사:\n" + path + @"\" + fnm;
+                        NowValue = i + 1;
+                        NowFnm = string.Format("진행율: {0}/{1}\n\n", NowValue, Maximum) + "원본:\n" + url + "\n복사:\n" + targetFile;
                         if (Progressed != null)
                         {
                             this.Progressed(this, new EventArgs());
