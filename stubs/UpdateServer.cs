@@ -72,11 +72,11 @@ namespace RalmeLio.Stubs
         private string UpdateInfo()
         {
             JArray files = new JArray();
-            foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+            using (MD5 md5 = MD5.Create())
             {
-                string relative = file.Substring(folder.Length + 1);
-                using (MD5 md5 = MD5.Create())
+                foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
                 {
+                    string relative = file.Substring(folder.Length + 1);
                     files.Add(new JObject
                     {
                         ["fnm"] = Path.GetFileName(file),

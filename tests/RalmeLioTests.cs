@@ -42,12 +42,13 @@ namespace RalmeLio.Tests
 
         static async Task<bool> Reported(string text)
         {
-            for (int i = 0; i < 50; i++, await Task.Delay(100))
+            for (int i = 0; i < 50; i++)
             {
                 lock (Server.ErrorMessages)
                 {
                     if (Server.ErrorMessages.Any(m => m.Contains(text))) return true;
                 }
+                await Task.Delay(100);
             }
             return false;
         }
