@@ -53,8 +53,10 @@ namespace RalmeLio
         {
             try
             {
-                WebClient client = new WebClient();
-                await client.DownloadStringTaskAsync(new Uri(UpdateInfoUrl));
+                using (WebClient client = new WebClient())
+                {
+                    await client.DownloadStringTaskAsync(new Uri(UpdateInfoUrl));
+                }
                 return true;
             }
             catch
@@ -68,9 +70,11 @@ namespace RalmeLio
         {
             try
             {
-                WebClient client = new WebClient();
-                client.Encoding = Encoding.UTF8;
-                return await client.DownloadStringTaskAsync(new Uri(UpdateInfoUrl));
+                using (WebClient client = new WebClient())
+                {
+                    client.Encoding = Encoding.UTF8;
+                    return await client.DownloadStringTaskAsync(new Uri(UpdateInfoUrl));
+                }
             }
             catch
             {
@@ -87,6 +91,7 @@ namespace RalmeLio
             string url = string.Empty;
             string md5 = string.Empty;
             string dir = string.Empty;
+            string error = string.Empty;
 
             try
             {
@@ -127,12 +132,17 @@ namespace RalmeLio
                                 Directory.CreateDirectory(path + (dir == @"\" ? string.Empty : dir));
                             }
 
-                            WebClient client = new WebClient();
-                            await client.DownloadFileTaskAsync(url, path + (dir == @"\" ? string.Empty : dir) + @"\" + fnm);
+                            using (WebClient client = new WebClient())
+                            {
+                                await client.DownloadFileTaskAsync(url, targetFile + ".tmp");
+                            }
+                            File.Delete(targetFile);
+                            File.Move(targetFile + ".tmp", targetFile);
                         }
                         catch (WebException ex)
                         {
                             ErorrHandler.handle(url + "\r\n" + ex.Message, ex.StackTrace);
+                            error = ex.Message;
                         }
                         NowValue = i + 1;
                         NowFnm = string.Format("진행율: {0}/{1}\n\n", NowValue, Maximum) + "원본:\n" + url + "\n복사:\n" + targetFile;
@@ -142,8 +152,8 @@ namespace RalmeLio
                         }
                     }
                 }
-                updateResult.IsSuccess = true;
-                updateResult.Message = "업데이트성공";
+                updateResult.IsSuccess = error == string.Empty;
+                updateResult.Message = updateResult.IsSuccess ? "업데이트성공" : "업데이트실패 : " + error;
                 return updateResult;
             }
             catch (Exception ex)

@@ -98,7 +98,10 @@ namespace RalmeLio.Tests
             RalmeLio updater = new RalmeLio(Prefix + "update.json");
             string info = "{'files':[{'fnm':'x.txt','url':'" + Prefix + "missing.txt','md5':'1','dir':'\\\\'},"
                 + "{'fnm':'out.txt','url':'" + Prefix + "a.txt','md5':'1','dir':'\\\\..'}]}";
-            Assert.True((await updater.UpdateFiles(folder, info)).IsSuccess);
+            File.WriteAllText(Path.Combine(folder, "x.txt"), "old");
+            UpdateResult failed = await updater.UpdateFiles(folder, info);
+            Assert.Equal("업데이트실패 : The remote server returned an error: (404) Not Found.", failed.Message);
+            Assert.Equal("old", File.ReadAllText(Path.Combine(folder, "x.txt")));
             Assert.False(File.Exists(Path.Combine(folder, "..", "out.txt")));
             Assert.True(await Reported(Prefix + "missing.txt<p></p>The remote server returned an error: (404)"));
             Assert.True(await Reported("Target path is outside the update folder"));
