@@ -139,7 +139,7 @@ namespace RalmeLio
                             File.Delete(targetFile);
                             File.Move(targetFile + ".tmp", targetFile);
                         }
-                        catch (WebException ex)
+                        catch (Exception ex)
                         {
                             ErorrHandler.handle(url + "\r\n" + ex.Message, ex.StackTrace);
                             error = ex.Message;
